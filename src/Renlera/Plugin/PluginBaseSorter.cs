@@ -1,0 +1,26 @@
+using System.Collections;
+
+namespace Renlera.Plugin
+{
+	class PluginBaseSorter : IComparer
+	{
+		public PluginBaseSorter()
+		{
+		}
+
+		#region IComparer 成员		
+		int IComparer.Compare(object First, object Sencond)
+		{
+			PluginBaseInfo obj1 = First as PluginBaseInfo;
+			PluginBaseInfo obj2 = Sencond as PluginBaseInfo;
+
+			if(obj1 == null || obj2 == null) return 0;
+			if(obj1.PriorityLevel < obj2.PriorityLevel) return -1;
+			if(obj1.PriorityLevel > obj2.PriorityLevel) return 1;
+
+			return 0;
+		}
+
+		#endregion
+	}
+}

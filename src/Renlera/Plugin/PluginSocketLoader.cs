@@ -1,0 +1,9 @@
+namespace Renlera.Plugin
+{
+	public class PluginSocketLoader
+	{
+		public PluginSocketLoader()
+		{
+		}
+	}
+}
