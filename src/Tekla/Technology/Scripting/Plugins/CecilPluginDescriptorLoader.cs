@@ -50,8 +50,7 @@ namespace Tekla.Technology.Scripting.Plugins
 
 			List<PluginDescriptor> pluginDescriptors = new List<PluginDescriptor>();
 			
-			Mono.Cecil.AssemblyDefinition assemblyDef = Mono.Cecil.AssemblyFactory.GetAssembly(fileName);
-			assemblyDef.Resolver = _assemblyResolver;
+			Mono.Cecil.AssemblyDefinition assemblyDef = Mono.Cecil.AssemblyDefinition.ReadAssembly(fileName, new ReaderParameters { AssemblyResolver = _assemblyResolver });
 			Mono.Cecil.ModuleDefinition moduleDef = assemblyDef.MainModule;
 
 			byte[] publicKey = GetPublicKey(assemblyDef, fileName);
@@ -102,12 +101,10 @@ namespace Tekla.Technology.Scripting.Plugins
 				if (attrType == null)
 					continue;
 
-				// load attribute arguments
-				customAttrDef.Resolve();
-
 				// extract constructor arguments
-				object[] ctorArgs = new object[customAttrDef.ConstructorParameters.Count];
-				customAttrDef.ConstructorParameters.CopyTo(ctorArgs, 0);
+				object[] ctorArgs = new object[customAttrDef.ConstructorArguments.Count];
+				for (int i = 0; i < ctorArgs.Length; i++)
+					ctorArgs[i] = customAttrDef.ConstructorArguments[i].Value;
 
 				// create custom attribute instance
 				object customAttr = Activator.CreateInstance(attrType, ctorArgs);
@@ -115,27 +112,27 @@ namespace Tekla.Technology.Scripting.Plugins
 					throw new NullReferenceException(String.Format("Cannot create instance of type {0}.", attrType.FullName));
 
 				// load custom attribute properties
-				foreach (DictionaryEntry nameValuePair in customAttrDef.Properties)
+				foreach (CustomAttributeNamedArgument nameValuePair in customAttrDef.Properties)
 				{
-					string name = (string)nameValuePair.Key;
+					string name = nameValuePair.Name;
 
 					System.Reflection.PropertyInfo prop = attrType.GetProperty(name);
 					if (prop == null)
 						throw new NullReferenceException(String.Format("Cannot find property {0} in type {1}.", name, attrType.FullName));
 
-					prop.SetValue(customAttr, nameValuePair.Value, null);
+					prop.SetValue(customAttr, nameValuePair.Argument.Value, null);
 				}
 
 				// load custom attribute fields
-				foreach (DictionaryEntry nameValuePair in customAttrDef.Fields)
+				foreach (CustomAttributeNamedArgument nameValuePair in customAttrDef.Fields)
 				{
-					string name = (string)nameValuePair.Key;
+					string name = nameValuePair.Name;
 
 					System.Reflection.FieldInfo field = attrType.GetField(name);
 					if (field == null)
 						throw new NullReferenceException(String.Format("Cannot find field {0} in type {1}.", name, attrType.FullName));
 
-					field.SetValue(customAttr, nameValuePair.Value);
+					field.SetValue(customAttr, nameValuePair.Argument.Value);
 				}
 
 				// add custom attribute to buffer
