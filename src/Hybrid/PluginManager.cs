@@ -90,10 +90,11 @@ namespace Hybrid
 
             try
             {
-                Process process;
-                process = Process.Start(startInfo);
-                process.WaitForExit();
-                return (process.ExitCode == 0 ? PluginStatus.SUCCEEDED : PluginStatus.FAILED);
+                using (Process process = Process.Start(startInfo))
+                {
+                    process.WaitForExit();
+                    return (process.ExitCode == 0 ? PluginStatus.SUCCEEDED : PluginStatus.FAILED);
+                }
             }
 
             catch (Exception e)
@@ -116,10 +117,11 @@ namespace Hybrid
 
             try
             {
-                Process process;
-                process = Process.Start(startInfo);
-                process.WaitForExit();
-                return (process.ExitCode == 0 ? PluginStatus.SUCCEEDED : PluginStatus.FAILED);
+                using (Process process = Process.Start(startInfo))
+                {
+                    process.WaitForExit();
+                    return (process.ExitCode == 0 ? PluginStatus.SUCCEEDED : PluginStatus.FAILED);
+                }
             }
 
             catch (Exception e)
@@ -143,11 +145,12 @@ namespace Hybrid
 
             try
             {
-                Process process;
-                process = Process.Start(startInfo);
-                process.WaitForExit();
+                using (Process process = Process.Start(startInfo))
+                {
+                    process.WaitForExit();
 
-                return (process.ExitCode == 0 ? PluginStatus.SUCCEEDED : PluginStatus.FAILED);
+                    return (process.ExitCode == 0 ? PluginStatus.SUCCEEDED : PluginStatus.FAILED);
+                }
             }
 
             catch (Exception e)

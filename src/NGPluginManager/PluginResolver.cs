@@ -128,8 +128,8 @@ namespace NGPluginManager
 
                 XmlDocument doc = new XmlDocument();
                 doc.Load(fileinfo.FullName);
-                RawParameters.Clear();
-                RawParameterDictionary.Clear();
+                RawParameters = new Dictionary<string, NGSolutionGlobals.RawParameterGroup>();
+                RawParameterDictionary = new Dictionary<string, NGSolutionGlobals.ScannerParameter>();
                 XmlNodeList list = doc.SelectNodes(XPathConstants.parameter_categories);
                 List<NGSolutionGlobals.ScannerParaItem> Nodelist = CreateObjectTree(list, "root", "root", "root");
                 scanner.RawParameterGroups = RawParameters;
@@ -324,15 +324,15 @@ namespace NGPluginManager
             Dictionary<NGSolutionGlobals.GlobalEnumerations.ScannerPluginFileTypes, string> pathDict = new Dictionary<NGSolutionGlobals.GlobalEnumerations.ScannerPluginFileTypes, string>();
             version.FilePaths = pathDict;
 
-            bool read = false;
+            // ReadElementString moves on to the next node itself, so the reader is moved only when
+            // nothing was read; the plugin element and models hold child elements
+            bool read = reader.Read();
             do
             {
-                read = reader.Read();
-
-                if (reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement)
+                if (reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement && "plugin" != reader.Name)
                 {
                     string type = reader.Name.ToLower();
-                    string data = reader.ReadElementString();
+                    string data = type == models ? null : reader.ReadElementString();
                     
                     switch (type)
                     {
@@ -416,13 +416,16 @@ namespace NGPluginManager
                         case models:
                             {
                                 XmlReader inner = reader.ReadSubtree();
-                                bool readinner;
+                                bool readinner = inner.Read();
                                 do
                                 {
-                                    readinner = inner.Read();
                                     if (inner.NodeType == XmlNodeType.Element && "model" == inner.Name)
                                     {
                                         version.Models.Add(inner.ReadElementString());
+                                    }
+                                    else
+                                    {
+                                        readinner = inner.Read();
                                     }
                                 }
                                 while (readinner);
@@ -433,6 +436,10 @@ namespace NGPluginManager
                                 break;
                             }
                     }
+                }
+                else
+                {
+                    read = reader.Read();
                 }
             }
             while (read);

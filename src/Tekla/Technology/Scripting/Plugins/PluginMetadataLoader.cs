@@ -75,14 +75,17 @@ namespace Tekla.Technology.Scripting.Plugins
 
 						string[] names = customAttribute.GetNames();
 						PERWAPI.Constant[] namedArgs = customAttribute.GetNamedArgs();
-						// Named arguments are set as properties, pairing names[i] with
-						// namedArgs[i] by position.
+						// Named arguments are set as properties, or as fields where the type has no
+						// such property, pairing names[i] with namedArgs[i] by position.
 						if (names != null)
 						{
 							for (int i = 0; i < names.Length; i++)
 							{
 								PropertyInfo property = attributeType.GetProperty(names[i]);
-								property.SetValue(attribute, GetConstantValue(namedArgs[i]), null);
+								if (property != null)
+									property.SetValue(attribute, GetConstantValue(namedArgs[i]), null);
+								else
+									attributeType.GetField(names[i]).SetValue(attribute, GetConstantValue(namedArgs[i]));
 							}
 						}
 
