@@ -18,7 +18,6 @@ namespace NGPluginManager
         #region Public Methods
         internal ScannerPlugInVersion GetScannerPluginVersion(string xmlpath, string model, string firmware)
         {
-            XmlDocument doc = new XmlDocument();
             XElement xdoc = XElement.Load(xmlpath);
             IEnumerable<XElement> desiredNodes =
                 from d in xdoc.Descendants("plugin")
@@ -26,15 +25,10 @@ namespace NGPluginManager
                 select d;
             XElement topNode = desiredNodes.First();
 
-            XmlReader temp = topNode.CreateReader();
-            ScannerPlugInVersion version = ReadPluginVersion(temp);
-            
-
-            return version;
+            return ReadPluginVersion(topNode.CreateReader());
         }
         internal ScannerPlugInVersion GetScannerPluginVersion(string xmlpath, string model)
         {
-            XmlDocument doc = new XmlDocument();
             XElement xdoc = XElement.Load(xmlpath);
             IEnumerable<XElement> desiredNodes =
                 from d in xdoc.Descendants("plugin")
@@ -42,9 +36,7 @@ namespace NGPluginManager
                 select d;
             XElement topNode = desiredNodes.First();
 
-            XmlReader temp = topNode.CreateReader();
-            ScannerPlugInVersion version = ReadPluginVersion(temp);
-            return version;
+            return ReadPluginVersion(topNode.CreateReader());
         }
         public NGSolutionGlobals.Scanner ReadPlugin (ScannerPlugInVersion pluginversion)
         {
@@ -52,8 +44,8 @@ namespace NGPluginManager
             try
             {
                 Dictionary<NGSolutionGlobals.GlobalEnumerations.ScannerPluginFileTypes, string> dict = pluginversion.FilePaths;
-                string scanderfpath = dict[NGSolutionGlobals.GlobalEnumerations.ScannerPluginFileTypes.Scandef];
-                FileInfo fileinfo = new FileInfo(scanderfpath);
+                string scandefpath = dict[NGSolutionGlobals.GlobalEnumerations.ScannerPluginFileTypes.Scandef];
+                FileInfo fileinfo = new FileInfo(scandefpath);
                 if (!fileinfo.Exists)
                 {
                     throw new PluginManagerException(ExceptionType.CANT_READ_PLUGIN, PluginManagerResource.CANT_READ_PLUGIN);
@@ -61,7 +53,7 @@ namespace NGPluginManager
                 DirectoryInfo dirinfo = fileinfo.Directory;
                 Plugin p = new Plugin(dirinfo.FullName);
                 NGSolutionGlobals.CapabilityList capabilities = new NGSolutionGlobals.CapabilityList();
-                scanner.Capabilities = capabilities.ReadScandef(scanderfpath);
+                scanner.Capabilities = capabilities.ReadScandef(scandefpath);
                 string revtemp = string.Empty;
                 scanner.Family = p.Metadata.Family;
                 revtemp = p.Metadata.Build.Trim();
@@ -94,27 +86,27 @@ namespace NGPluginManager
                 string releasetype = p.Metadata.ReleaseType.ToUpper();
                 switch (releasetype)
                 {
-                    case "STANDARD":
+                    case STANDARD:
                         {
                             scanner.Plugin.Type = NGSolutionGlobals.GlobalEnumerations.NGPluginTypes.STANDARD;
                             break;
                         }
-                    case "CUSTOM":
+                    case CUSTOM:
                         {
                             scanner.Plugin.Type = NGSolutionGlobals.GlobalEnumerations.NGPluginTypes.CUSTOM;
                             break;
                         }
-                    case "BETA":
+                    case BETA:
                         {
                             scanner.Plugin.Type = NGSolutionGlobals.GlobalEnumerations.NGPluginTypes.BETA;
                             break;
                         }
-                    case "X_CUSTOM_BETA":
+                    case X_CUSTOM_BETA:
                         {
                             scanner.Plugin.Type = NGSolutionGlobals.GlobalEnumerations.NGPluginTypes.X_CUSTOM_BETA;
                             break;
                         }
-                    case "NONE":
+                    case NONE:
                         {
                             scanner.Plugin.Type = NGSolutionGlobals.GlobalEnumerations.NGPluginTypes.NONE;
                             break;
@@ -138,9 +130,8 @@ namespace NGPluginManager
                 scanner.State = NGSolutionGlobals.GlobalEnumerations.ScannerObjectStates.ReadFromFile;
                 
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string str = e.Message;
                 scanner.State = NGSolutionGlobals.GlobalEnumerations.ScannerObjectStates.InValid;
             }
             return scanner;
@@ -148,14 +139,14 @@ namespace NGPluginManager
         public void FillCapabilities(ScannerPlugInVersion pluginversion) {
 
             Dictionary<NGSolutionGlobals.GlobalEnumerations.ScannerPluginFileTypes, string> dict = pluginversion.FilePaths;
-            string scanderfpath = dict[NGSolutionGlobals.GlobalEnumerations.ScannerPluginFileTypes.Scandef];
-            FileInfo fileinfo = new FileInfo(scanderfpath);
+            string scandefpath = dict[NGSolutionGlobals.GlobalEnumerations.ScannerPluginFileTypes.Scandef];
+            FileInfo fileinfo = new FileInfo(scandefpath);
             if (!fileinfo.Exists)
             {
                 throw new PluginManagerException(ExceptionType.CANT_READ_PLUGIN, PluginManagerResource.CANT_READ_PLUGIN);
             }            
             NGSolutionGlobals.CapabilityList capabilities = new NGSolutionGlobals.CapabilityList();
-            pluginversion.Capabilities = capabilities.ReadScandef(scanderfpath);
+            pluginversion.Capabilities = capabilities.ReadScandef(scandefpath);
         }
 
         
@@ -285,7 +276,6 @@ namespace NGPluginManager
                             }
                             if (node.SelectSingleNode(XPathConstants.dependent_group) != null)
                             {
-                                ScannerParaGroup DependentGroup = new ScannerParaGroup();
                                 Value.DependentGroup = (ScannerParaGroup)CreateObjectTree(node.SelectNodes("child::group/self::*[self::group or self::parameter]"), category, title, absolutePath + "\\\\" + Parameter.Title)[0].Item;
                             }
                             Parameter.ParaValues.Add(Value.Value, Value);
@@ -317,9 +307,8 @@ namespace NGPluginManager
 
         #region private Methods
 
-        private ScannerPlugInVersion ReadPluginVersion (XmlReader xmlreader)
+        private ScannerPlugInVersion ReadPluginVersion (XmlReader reader)
         {
-            XmlReader reader = xmlreader;
             ScannerPlugInVersion version = new ScannerPlugInVersion();
             Dictionary<NGSolutionGlobals.GlobalEnumerations.ScannerPluginFileTypes, string> pathDict = new Dictionary<NGSolutionGlobals.GlobalEnumerations.ScannerPluginFileTypes, string>();
             version.FilePaths = pathDict;
